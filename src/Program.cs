@@ -44,8 +44,12 @@ namespace EnlaceLAN
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 // The name includes the user's SID under Local\, so each user gets one instance
-                // per session while other users can run their own.
-                using (var mutex = new Mutex(false, "Local\\EnlaceLAN-" + WindowsIdentity.GetCurrent().User.Value))
+                // per session while other users can run their own. Mono has no SID and throws, so
+                // there the user name stands in for it.
+                string user;
+                try { user = WindowsIdentity.GetCurrent().User.Value; }
+                catch (NotImplementedException) { user = Environment.UserName; }
+                using (var mutex = new Mutex(false, "Local\\EnlaceLAN-" + user))
                 {
                     bool owned = false;
                     try

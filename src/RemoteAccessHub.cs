@@ -115,13 +115,17 @@ namespace EnlaceLAN
             return gateway == null ? "ruta del sistema" : "puerta de enlace " + gateway.Address;
         }
 
+        /// <summary>
+        /// False where the status cannot be read: an unknown service, or no service control at all
+        /// (Mono), so only a service known to be stopped is blamed.
+        /// </summary>
         private static bool Stopped(string service)
         {
             try
             {
                 using (var controller = new ServiceController(service)) return controller.Status == ServiceControllerStatus.Stopped;
             }
-            catch (InvalidOperationException) { return false; }
+            catch (Exception) { return false; }
         }
 
         /// <summary>

@@ -53,6 +53,7 @@ namespace EnlaceLAN
             requestRow.Visible = false;
             pendingCard = AddCard(first, "Conexión en espera", 150, Row(ring, pendingSpinner, pendingText), Button("Cancelar", delegate { engine.Consent.Cancel(); RefreshLists(); }));
             pendingCard.Highlight = true;
+            pendingText.MaximumSize = new Size(240, 0);
             cards.Remove(pendingCard);
             AddCard(first, "Vínculos", 190, linkList);
 
@@ -229,7 +230,6 @@ namespace EnlaceLAN
                 ring.Fraction = pending.Remaining / 180.0;
                 ring.Caption = pending.Remaining + " s";
                 ring.Invalidate();
-                pendingText.MaximumSize = new Size(240, 0);
                 pendingText.Text = "Esperando a que " + pending.Target.Name + " (" + pending.Target.Address + ") elija este equipo." + (pending.Error == null ? "" : "\n" + pending.Error);
             }
             invitationText.Text = engine.InvitationActive ? "Código: " + engine.Invitation + "\nId de este equipo: " + store.Data.Id : "Sin invitación activa.";

@@ -308,11 +308,15 @@ namespace EnlaceLAN
                 {
                     if (!Active(selected)) return;
                     Lan.WriteLine(stream, "ACK|" + Crypto.Mac(expected, intro));
-                    string finalMac = Lan.ReadLine(stream);
-                    if (!Crypto.Same(finalMac, "SAVED|" + Crypto.Mac(expected, "SAVED|" + intro)))
-                        throw new IOException("No se confirmó el vínculo.");
-                    // Remaining can reach zero during the read above, so activity is checked again
-                    // before saving.
+                }
+                // Read outside gate so a slow peer does not block Cancel, Stop or other handlers.
+                string finalMac = Lan.ReadLine(stream);
+                if (!Crypto.Same(finalMac, "SAVED|" + Crypto.Mac(expected, "SAVED|" + intro)))
+                    throw new IOException("No se confirmó el vínculo.");
+                lock (gate)
+                {
+                    // The request may have been cancelled, replaced or expired during the read
+                    // above, so activity is checked again before saving.
                     if (!Active(selected)) return;
                     store.Link(selected.Target.Id, selected.Target.Name, selected.Target.Address,
                                expected, selected.Target.PublicKey);

@@ -119,7 +119,8 @@ namespace EnlaceLAN
             for (var dir = new DirectoryInfo(full); dir != null; dir = dir.Parent)
                 if ((dir.Attributes & FileAttributes.ReparsePoint) != 0)
                     throw new IOException("No se admite una carpeta que atraviese enlaces o uniones.");
-            WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            string owner, sid;
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) { owner = identity.Name; sid = identity.User.Value; }
             // The script refuses if the share or rule already exists and requires LanmanServer
             // running with automatic start. It writes state.json before any change, so undo data
             // exists if it stops midway. The ACL flag is set before Set-Acl, so a partial write is
@@ -127,7 +128,7 @@ namespace EnlaceLAN
             // edits. Rollback removes the rule, then the share, then restores only the Access
             // section.
             return ImportSmb +
-                "$path=" + Q(full) + "; $owner=" + Q(identity.Name) + "; $sid=" + Q(identity.User.Value) + "\r\n" +
+                "$path=" + Q(full) + "; $owner=" + Q(owner) + "; $sid=" + Q(sid) + "\r\n" +
                 "if(Get-SmbShare -Name 'EnlaceLAN' -ErrorAction SilentlyContinue){throw 'Ya existe el recurso EnlaceLAN; no se modifico.'}\r\n" +
                 "if(Get-NetFirewallRule -Name 'EnlaceLAN-SMB' -ErrorAction SilentlyContinue){throw 'Ya existe la regla de archivos; revise la configuracion antes de repetir.'}\r\n" +
                 "$dir=Get-Item -LiteralPath $path -Force\r\n" +

@@ -56,8 +56,8 @@ namespace EnlaceLAN {
           using (Pen rim = new Pen(Color.FromArgb(90,255,255,255))) { g.FillPath(fill, rp); g.DrawPath(rim, rp); }
           // The dot sits 12 px in, and the text starts at 24, which leaves 5 px between them.
           Rectangle dot = new Rectangle(br.X + 12, br.Y + 10, 7, 7);
-          g.FillEllipse(new SolidBrush(BadgeActive ? Color.FromArgb(52,211,153) : Color.FromArgb(148,163,184)), dot);
-          g.DrawString(BadgeText, bf, new SolidBrush(Color.White), br.X + 24, br.Y + 5);
+          using (SolidBrush dotFill = new SolidBrush(BadgeActive ? Color.FromArgb(52,211,153) : Color.FromArgb(148,163,184))) g.FillEllipse(dotFill, dot);
+          using (SolidBrush text = new SolidBrush(Color.White)) g.DrawString(BadgeText, bf, text, br.X + 24, br.Y + 5);
         }
       }
     }

@@ -137,7 +137,7 @@ namespace EnlaceLAN
             }
             if(f.Length!=6||f[0]!="PAIR"||f[1]!="1"||!Crypto.Hex(f[2],32)||f[2]==store.Data.Id||!Crypto.Hex(f[4],32)){Lan.WriteLine(net,"DENIED");return;}
             string other=Lan.DecodeName(f[3]);
-            string inv; bool ok=false;
+            string inv;
             lock(gate)
             {
                 // Failed MAC attempts are counted in one-minute windows. After five failures,
@@ -153,12 +153,12 @@ namespace EnlaceLAN
             }
             if(Confirm==null || !Confirm(other+" ("+address+") solicita vincularse.\n\n¿Reconoce este equipo y le entregó la invitación?")){Lan.WriteLine(net,"DENIED");return;}
             string nonce=Crypto.RandomHex(16);
-            string reply1="OK|"+store.Data.Id+"|"+Lan.Name64()+"|"+f[4]+"|"+nonce;
+            string answer="OK|"+store.Data.Id+"|"+Lan.Name64()+"|"+f[4]+"|"+nonce;
             // The field order must match Pair: requester id, responder id, requester nonce,
             // responder nonce. Both nonces make each session key differ even with the same
             // invitation.
             string sessionKey=Crypto.Mac(inv,"KEY|"+f[2]+"|"+store.Data.Id+"|"+f[4]+"|"+nonce);
-            Lan.WriteLine(net,reply1+"|"+Crypto.Mac(inv,reply1)); // no se guarda todavía
+            Lan.WriteLine(net,answer+"|"+Crypto.Mac(inv,answer)); // no se guarda todavía
             c.ReceiveTimeout=5000;
             string final=Lan.ReadLine(net);
             // The responder saves only after ACK proves that the requester derived the same

@@ -155,14 +155,14 @@ namespace EnlaceLAN
                 if (!Crypto.Hex(secret, 64)) { Lan.WriteLine(stream, "DENIED"); return true; }
                 // Our own random part, encrypted to the dialer's key, so the link key depends on
                 // randomness from both sides.
-                string peerProof = Crypto.RandomHex(32);
+                string proof = Crypto.RandomHex(32);
                 string matchNonce = Crypto.RandomHex(16);
                 string intro = "MATCH|" + store.Data.Id + "|" + p[3] + "|" + matchNonce + "|" +
-                               PeerIdentity.Encrypt(p[4], peerProof);
+                               PeerIdentity.Encrypt(p[4], proof);
                 // Must list the same values in the same order as in Attempt: keyed by the dialer's
                 // proof, over our proof, dialer id, our id, dialer nonce and match nonce.
-                string expected = Crypto.Mac(secret, "M2|" + peerProof + "|" + p[1] + "|" +
-                                             store.Data.Id + "|" + p[3] + "|" + matchNonce);
+                string sessionKey = Crypto.Mac(secret, "M2|" + proof + "|" + p[1] + "|" +
+                                               store.Data.Id + "|" + p[3] + "|" + matchNonce);
                 Lan.WriteLine(stream, intro + "|" + identity.Sign(intro));
                 // Read outside gate so a slow peer does not block Cancel, Tick or other handlers.
                 string ack = Lan.ReadLine(stream);
@@ -170,15 +170,15 @@ namespace EnlaceLAN
                 {
                     // The request may have been cancelled, replaced or expired while waiting. The
                     // ACK proves the dialer derived the same key.
-                    if (!Matches(selected, p[1], p[4]) || !Crypto.Same(ack, "ACK|" + Crypto.Mac(expected, intro)))
+                    if (!Matches(selected, p[1], p[4]) || !Crypto.Same(ack, "ACK|" + Crypto.Mac(sessionKey, intro)))
                     {
                         Lan.WriteLine(stream, "DENIED");
                         return true;
                     }
                     // Saved before SAVED is sent, so the dialer links only after this side has.
-                    store.Link(p[1], Lan.DecodeName(p[2]), address, expected, p[4]);
+                    store.Link(p[1], Lan.DecodeName(p[2]), address, sessionKey, p[4]);
                     selected.Completed = true;
-                    Lan.WriteLine(stream, "SAVED|" + Crypto.Mac(expected, "SAVED|" + intro));
+                    Lan.WriteLine(stream, "SAVED|" + Crypto.Mac(sessionKey, "SAVED|" + intro));
                 }
                 if (Notice != null) Notice("Conectado con " + selected.Target.Name + ". Vínculo guardado; archivos y control conservan sus permisos.");
                 return true;
@@ -301,17 +301,17 @@ namespace EnlaceLAN
                 string intro = Join(answer, 5);
                 // Same derivation as in Handle, seen from this side. Both sides get the same value
                 // only if each decrypted the other's proof.
-                string expected = Crypto.Mac(proof, "M2|" + secret + "|" + store.Data.Id + "|" +
-                                             selected.Target.Id + "|" + selected.Nonce + "|" + answer[3]);
+                string sessionKey = Crypto.Mac(proof, "M2|" + secret + "|" + store.Data.Id + "|" +
+                                               selected.Target.Id + "|" + selected.Nonce + "|" + answer[3]);
                 // Checked under gate so that a Cancel or Stop before this point sends no ACK.
                 lock (gate)
                 {
                     if (!Active(selected)) return;
-                    Lan.WriteLine(stream, "ACK|" + Crypto.Mac(expected, intro));
+                    Lan.WriteLine(stream, "ACK|" + Crypto.Mac(sessionKey, intro));
                 }
                 // Read outside gate so a slow peer does not block Cancel, Stop or other handlers.
                 string finalMac = Lan.ReadLine(stream);
-                if (!Crypto.Same(finalMac, "SAVED|" + Crypto.Mac(expected, "SAVED|" + intro)))
+                if (!Crypto.Same(finalMac, "SAVED|" + Crypto.Mac(sessionKey, "SAVED|" + intro)))
                     throw new IOException("No se confirmó el vínculo.");
                 lock (gate)
                 {
@@ -319,7 +319,7 @@ namespace EnlaceLAN
                     // above, so activity is checked again before saving.
                     if (!Active(selected)) return;
                     store.Link(selected.Target.Id, selected.Target.Name, selected.Target.Address,
-                               expected, selected.Target.PublicKey);
+                               sessionKey, selected.Target.PublicKey);
                     selected.Completed = true;
                 }
                 if (Notice != null) Notice("Conectado con " + selected.Target.Name + ". Vínculo guardado; no se concedieron permisos globales.");

@@ -97,12 +97,11 @@ namespace EnlaceLAN {
     protected override void OnPaint(PaintEventArgs e) {
       Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
       Rectangle b = new Rectangle(3, 3, Width - 8, Height - 8);
-      using (Pen track = new Pen(Color.FromArgb(226,232,240), 3.2f)) g.DrawEllipse(track, b);
+      using (Pen track = new Pen(Ui.Line, 3.2f)) g.DrawEllipse(track, b);
       // Fraction is clamped to 0..1 and the arc starts at the top (-90 degrees), so 0.25 sweeps 90
       // degrees and values outside the range draw an empty or a full ring.
       using (Pen arc = new Pen(Ui.Accent, 3.2f)) { arc.StartCap = LineCap.Round; arc.EndCap = LineCap.Round; g.DrawArc(arc, b, -90, (float)(360 * Math.Max(0, Math.Min(1, Fraction)))); }
       using (Font f = new Font("Segoe UI", 7.5f, FontStyle.Bold))
-      using (SolidBrush tb = new SolidBrush(Ui.Ink))
         TextRenderer.DrawText(g, Caption, f, b, Ui.Ink, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
   }
@@ -147,7 +146,7 @@ namespace EnlaceLAN {
     }
     public void ApplyTone() {
       if (!Enabled) {
-        BackColor = Color.FromArgb(241,245,249); ForeColor = Color.FromArgb(148,163,184);
+        BackColor = Ui.Canvas; ForeColor = Color.FromArgb(148,163,184);
         FlatAppearance.BorderColor = Ui.Line; Cursor = Cursors.Default;
       } else if (Primary) {
         BackColor = Ui.Accent; ForeColor = Color.White; FlatAppearance.BorderColor = Ui.AccentDark; Cursor = Cursors.Hand;

@@ -227,7 +227,7 @@ namespace EnlaceLAN
             pendingSpinner.Spin(pendingCard.Visible);
             if (pendingCard.Visible)
             {
-                ring.Fraction = pending.Remaining / 180.0;
+                ring.Fraction = pending.Remaining / pending.Lifetime.TotalSeconds;
                 ring.Caption = pending.Remaining + " s";
                 ring.Invalidate();
                 pendingText.Text = "Esperando a que " + pending.Target.Name + " (" + pending.Target.Address + ") elija este equipo." + (pending.Error == null ? "" : "\n" + pending.Error);

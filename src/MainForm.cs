@@ -243,7 +243,7 @@ namespace EnlaceLAN
                 Button("Comprobar", delegate
                 {
                     Tone(pill, "Comprobando...", Ui.Muted);
-                    Work(() => engine.Check(peer, peer.Address) + " ms", (text, failed) => Tone(pill, text, failed ? Ui.Danger : Ui.Ok));
+                    Work(() => engine.Check(store.Find(peer.Id), peer.Address) + " ms", (text, failed) => Tone(pill, text, failed ? Ui.Danger : Ui.Ok));
                 }),
                 Button("Olvidar", delegate
                 {

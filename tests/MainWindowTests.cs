@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace EnlaceLAN.Tests
@@ -21,6 +22,43 @@ namespace EnlaceLAN.Tests
         public void PermissionUiSmokeModePasses()
         {
             Assert.StartsWith("PASS: ", Host.Run("--permission-ui-smoke"));
+        }
+
+        [Fact]
+        public void CheckUsesTheLinkAsStoredNowAfterItIsRenewed()
+        {
+            // Two engines cannot share the fixed ports in one host, so the window's link is to its
+            // own engine, which answers CHECK with the key stored for that id.
+            var store = new Store(Host.Temp());
+            store.Link(store.Data.Id, "Este equipo", Host.Address(), Crypto.RandomHex(32), null);
+            string caption = null;
+            var ui = new Thread(() =>
+            {
+                using (var form = new MainForm(store))
+                {
+                    Func<Control, Control[]> all = null;
+                    all = parent => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(all(c))).ToArray();
+                    var poll = new System.Windows.Forms.Timer { Interval = 100 };
+                    form.Shown += delegate
+                    {
+                        // A renewed link has a new key under the same id, name and address.
+                        store.Link(store.Data.Id, "Este equipo", Host.Address(), Crypto.RandomHex(32), null);
+                        all(form).OfType<UiButton>().Single(b => b.Text == "Comprobar").PerformClick();
+                        poll.Start();
+                    };
+                    poll.Tick += delegate
+                    {
+                        caption = all(form).OfType<StatusPill>().Single().Caption;
+                        if (caption != "Comprobando...") form.Close();
+                    };
+                    Application.Run(form);
+                    poll.Dispose();
+                }
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ui.Join(30000), "La comprobación no terminó.");
+            Assert.EndsWith(" ms", caption);
         }
 
         [Fact]
